@@ -76,7 +76,7 @@ public static class DalnonixCmsServiceCollectionExtensions
         // required to register clients in OpenIddict
         services.TryAddTransient<EPiServer.Security.SecurityEntityProvider, EPiServer.Security.SynchronizingRolesSecurityEntityProvider>();
         // decorate service to inject clients into supply list of security entities
-        services.TryIntercept<EPiServer.Security.SecurityEntityProvider>((s, inner) => new ClientsSecurityEntityProvider(inner, s.GetRequiredService<Microsoft.Extensions.Options.IOptions<CmsServiceOptions>>()));
+        services.Decorate<EPiServer.Security.SecurityEntityProvider>((s, inner) => new ClientsSecurityEntityProvider(inner, s.GetRequiredService<Microsoft.Extensions.Options.IOptions<CmsServiceOptions>>()));
         return services;
     }
 }

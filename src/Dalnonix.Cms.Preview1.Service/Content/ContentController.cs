@@ -89,7 +89,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="cancellationToken">Function parameter</param>
         [HttpGet("{key:contentKey}/items")]
         [Produces(typeof(Page<ContentMetadata>))]
-        [CommaSeparatedQueryString(new[] { nameof(ListContentTypesOptions.ContentTypes) })]
+        [CommaSeparatedQueryString(new[] { nameof(ListItemsOptions.ContentTypes) })]
         public async Task<IActionResult> ListItems([FromRoute] string key, [FromQuery] ListItemsOptions options, CancellationToken cancellationToken) {
             var page = await _repository.ListItemsAsync(key, options, cancellationToken);
             return Ok(page);
@@ -100,7 +100,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="cancellationToken">Function parameter</param>
         [HttpGet("{key:contentKey}/assets")]
         [Produces(typeof(Page<ContentMetadata>))]
-        [CommaSeparatedQueryString(new[] { nameof(ListContentTypesOptions.ContentTypes) })]
+        [CommaSeparatedQueryString(new[] { nameof(ListItemsOptions.ContentTypes) })]
         public async Task<IActionResult> ListAssets([FromRoute] string key, [FromQuery] ListItemsOptions options, CancellationToken cancellationToken) {
             var page = await _repository.ListAssetsAsync(key, options, cancellationToken);
             return Ok(page);

@@ -81,7 +81,7 @@ internal sealed class OauthController : RestControllerBase
     public async Task<IActionResult> Token(
         [FromHeader(Name = "Authorization")] string authorization,
         [FromForm(Name = "grant_type")] string grantType,
-        [FromForm(Name = "act_as")] string actAs,
+        [FromForm(Name = "act_as")] string? actAs,
         CancellationToken cancellationToken = default)
     {
         if (string.Equals(grantType, "client_credentials", StringComparison.Ordinal) is false)

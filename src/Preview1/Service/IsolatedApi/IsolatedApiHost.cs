@@ -101,7 +101,7 @@ namespace Dalnonix.Cms.Preview1.IsolatedApi
                 await next();
             });
 
-            using IServiceScope serviceScope = serviceScopeFactory.CreateScope();
+            IServiceScope serviceScope = serviceScopeFactory.CreateScope();
 
             appBuilder.ApplicationServices = new IsolatedApiServiceProvider(serviceScope.ServiceProvider, hostAppBuilder.ApplicationServices);
 

@@ -1,0 +1,11 @@
+namespace Dalnonix.Cms.Preview1;
+
+public interface IChangeTrackable
+{
+    DateTimeOffset LastModified { get; }
+}
+
+public interface IWritableChangeTrackable : IChangeTrackable
+{
+    new DateTimeOffset LastModified { get; set; }
+}

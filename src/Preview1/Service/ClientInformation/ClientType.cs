@@ -1,0 +1,8 @@
+namespace Dalnonix.Cms.Preview1.ClientInformation
+{
+    internal enum ClientType
+    {
+        Unknown,
+        Dotnet,
+    }
+}
