@@ -14,33 +14,25 @@ internal sealed class PackageHandler : IPackageHandler, IContentSerializer
     private const string PropertyGroupsSection = "propertyGroups";
     private const string ContentTypesSection = "contentTypes";
 
-    private readonly ContentStore _store;
     private readonly IContentTypeRepository _contentTypes;
     private readonly IPropertyGroupRepository _propertyGroups;
     private readonly DataImporter _dataImporter;
     private readonly JsonSerializerOptions _jsonOptions;
 
-    public PackageHandler(ContentStore store, IContentTypeRepository contentTypes, IContentTypeResolver contentTypeResolver, IPropertyGroupRepository propertyGroups, DataImporter dataImporter)
+    public PackageHandler(IContentTypeRepository contentTypes, IContentTypeResolver contentTypeResolver, IPropertyGroupRepository propertyGroups, DataImporter dataImporter)
     {
-        _store = store;
         _contentTypes = contentTypes;
         _propertyGroups = propertyGroups;
         _dataImporter = dataImporter;
         _jsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web).ConfigureForContentModels(contentTypeResolver);
     }
 
-    public Task<Manifest> ExportManifestAsync(ExportPackageOptions options, CancellationToken cancellationToken = default)
+    public async Task<Manifest> ExportManifestAsync(ExportPackageOptions options, CancellationToken cancellationToken = default)
     {
-        lock (_store)
-        {
-            return Task.FromResult(new Manifest
-            {
-                PropertyGroups = _store.PropertyGroups.Values.Where(g => options.IncludeReadOnly || string.IsNullOrEmpty(g.Source))
-                    .OrderBy(g => g.SortOrder).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.AsWritable()).ToList(),
-                ContentTypes = _store.ContentTypes.Values.Where(t => options.IncludeReadOnly || string.IsNullOrEmpty(t.Source))
-                    .OrderBy(t => t.SortOrder).ThenBy(t => t.Key, StringComparer.OrdinalIgnoreCase).Select(t => t.AsWritable()).ToList(),
-            });
-        }
+        var sources = options.IncludeReadOnly ? new[] { "*" } : null;
+        var propertyGroups = await _propertyGroups.ListAsync(new ListPropertyGroupOptions { Sources = sources, PageSize = int.MaxValue }, cancellationToken);
+        var contentTypes = await _contentTypes.ListAsync(new ListContentTypeOptions { Sources = sources, PageSize = int.MaxValue }, cancellationToken);
+        return new Manifest { PropertyGroups = propertyGroups.ToList(), ContentTypes = contentTypes.Select(t => t.AsWritable()).ToList() };
     }
 
     public async Task<ImportPackageResult> ImportAsync(Stream package, PackageType packageType, ImportPackageOptions options, CancellationToken cancellationToken = default)
