@@ -235,4 +235,23 @@ public class ContentTests(CmsFactory factory) : IClassFixture<CmsFactory>
         var version = await Expect(HttpStatusCode.OK, client.GetAsync($"content/{Key(created)}/versions/{created["version"]}"));
         Assert.Equal(["heading"], version["properties"]!.AsObject().Select(p => p.Key));
     }
+
+    [Fact]
+    public async Task PatchingNull_RemovesTheProperty_AndEmptiesTheCollection_OnTypesAndVersions()
+    {
+        var client = await ClientWithTypesAsync("nulled");
+        var type = await Expect(HttpStatusCode.OK, Patch(client, "contenttypes/nulled", new { properties = new { blocks = (object?)null } }));
+        Assert.Equal(["heading", "rating", "teaser"], type["properties"]!.AsObject().Select(p => p.Key));
+        var created = await Create(client, Article(contentType: "nulled", properties: new { heading = "Hi", rating = 1 }));
+        var uri = $"content/{Key(created)}/versions/{created["version"]}";
+
+        await ExpectProblem(HttpStatusCode.Conflict, "BreakingChanges", Patch(client, "contenttypes/nulled", new { properties = new { rating = (object?)null } }));
+        await Expect(HttpStatusCode.OK, Patch(client, "contenttypes/nulled?ignoreDataLossWarnings=true", new { properties = new { rating = (object?)null } }));
+        Assert.Equal(["heading"], (await Expect(HttpStatusCode.OK, client.GetAsync(uri)))["properties"]!.AsObject().Select(p => p.Key));
+        Assert.Empty((await Expect(HttpStatusCode.OK, Patch(client, uri, new { properties = new { heading = (object?)null } })))["properties"]!.AsObject());
+        await Expect(HttpStatusCode.OK, Patch(client, uri, new { properties = (object?)null }));
+
+        Assert.Empty((await Expect(HttpStatusCode.OK, Patch(client, "contenttypes/nulled", new { usage = (object?)null })))["usage"]!.AsArray());
+        Assert.Empty((await Expect(HttpStatusCode.OK, Patch(client, "contenttypes/nulled?ignoreDataLossWarnings=true", new { properties = (object?)null })))["properties"]!.AsObject());
+    }
 }

@@ -13,6 +13,10 @@ public enum ContentStatus
 public interface IContentData
 {
     IDictionary<string, object?> Properties { get; }
+
+    /// <summary>Values set to <c>null</c> (as a merge patch removes them) are left out; no values at all is empty.</summary>
+    internal static IDictionary<string, object?> WithoutNulls(IDictionary<string, object?>? properties)
+        => new Dictionary<string, object?>(properties?.Where(p => p.Value is not null) ?? []);
 }
 
 public interface IContentComponent
@@ -28,7 +32,7 @@ public sealed class ContentComponent : IContentComponent, IContentData
     public string? ContentType { get; set; }
 
     [JsonPropertyName("blockContent")]
-    public IDictionary<string, object?> Properties { get; set; } = new Dictionary<string, object?>();
+    public IDictionary<string, object?> Properties { get; set => field = IContentData.WithoutNulls(value); } = new Dictionary<string, object?>();
 
     IContentData? IContentComponent.Content => this;
 }
@@ -61,7 +65,7 @@ public sealed class ContentItem : IContentItem
     public string? Owner { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public string? LastModifiedBy { get; set; }
-    public IDictionary<string, object?> Properties { get; set; } = new Dictionary<string, object?>();
+    public IDictionary<string, object?> Properties { get; set => field = IContentData.WithoutNulls(value); } = new Dictionary<string, object?>();
 
     public ContentItem AsWritable()
     {

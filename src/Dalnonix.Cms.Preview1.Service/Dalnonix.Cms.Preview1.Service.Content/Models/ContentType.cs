@@ -53,10 +53,11 @@ public sealed class ContentType : IContentType
     public string? Description { get; set; }
     public string Source { get; set; } = string.Empty;
     public int SortOrder { get; set; }
-    public List<ContentTypeUsage> Usage { get; set; } = new();
+    public List<ContentTypeUsage> Usage { get; set => field = value ?? new(); } = new();
     public DateTimeOffset Created { get; set; }
     public DateTimeOffset LastModified { get; set; }
-    public Dictionary<string, ContentTypeProperty> Properties { get; set; } = new();
+    /// <summary>A property set to <c>null</c> (as a merge patch removes it) is left out.</summary>
+    public Dictionary<string, ContentTypeProperty> Properties { get; set => field = value?.Where(p => p.Value is not null).ToDictionary() ?? new(); } = new();
 
     IReadOnlyList<ContentTypeUsage> IContentType.Usage => Usage;
     IReadOnlyDictionary<string, ContentTypeProperty> IContentType.Properties => Properties;
