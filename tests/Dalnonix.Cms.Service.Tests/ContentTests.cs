@@ -100,6 +100,15 @@ public class ContentTests(CmsFactory factory) : IClassFixture<CmsFactory>
         var fullList = await Expect(HttpStatusCode.OK, client.SendAsync(list));
         Assert.Single(fullList["items"]!.AsArray());
         Assert.Equal(2, fullList["contentTypes"]!.AsArray().Count);
+
+        var card = new { type = "component", contentType = "card" };
+        await Expect(HttpStatusCode.Created, client.PutAsJsonAsync("contenttypes/card", new { key = "card", baseType = "component", usage = new[] { "property" } }));
+        await Expect(HttpStatusCode.OK, client.PutAsJsonAsync("contenttypes/card", new { key = "card", baseType = "component", usage = new[] { "property" }, properties = new { more = card } }));
+        await Expect(HttpStatusCode.Created, client.PutAsJsonAsync("contenttypes/deck", new { key = "deck", baseType = "page", usage = new[] { "instance" }, properties = new { card } }));
+        var deck = await Create(client, Article(contentType: "deck", properties: new { }));
+        var cyclic = new HttpRequestMessage(HttpMethod.Get, $"content/{Key(deck)}/versions/{deck["version"]}");
+        cyclic.Headers.Accept.ParseAdd(IncludeSchema);
+        Assert.Equal(["card", "deck"], (await Expect(HttpStatusCode.OK, client.SendAsync(cyclic)))["contentTypes"]!.AsArray().Select(t => Key(t!)).Order());
     }
 
     [Fact]

@@ -76,6 +76,7 @@ public class WorkspacesTests(CmsFactory factory) : IClassFixture<CmsFactory>
         var updated = await Expect(HttpStatusCode.OK, client.PutAsJsonAsync(item, new { reference = new { key, version }, category = "hero" }));
         Assert.Equal("hero", updated["category"]!.GetValue<string>());
         await ExpectProblem(HttpStatusCode.BadRequest, "InvalidModel", client.PutAsJsonAsync(item, new { reference = new { key, version = "999999" } }));
+        await ExpectProblem(HttpStatusCode.BadRequest, "InvalidModel", client.PutAsJsonAsync(item, new { reference = new { key = Root, version } }));
         await Expect(HttpStatusCode.OK, client.DeleteAsync(item));
         await Expect(HttpStatusCode.NotFound, client.GetAsync(item));
         await ExpectProblem(HttpStatusCode.PreconditionFailed, "NotFound", client.PutAsJsonAsync(item, new { reference = new { key, version } }));

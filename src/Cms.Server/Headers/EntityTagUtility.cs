@@ -22,7 +22,7 @@ internal static class EntityTagUtility
                 ToUnquotedString(etag),
                 NumberStyles.HexNumber,
                 CultureInfo.InvariantCulture,
-                out var ticks))
+                out var ticks) && ticks >= DateTime.MinValue.Ticks && ticks <= DateTime.MaxValue.Ticks)
         {
             lastModified = new DateTimeOffset(ticks, TimeSpan.Zero);
 

@@ -83,7 +83,17 @@ namespace Dalnonix.Cms.Preview1.Content
 				var filePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 				var tempFileInfo = new FileInfo(filePath);
 				var tempFileStream = tempFileInfo.Create();
-				await Request.Body.CopyToAsync(tempFileStream, cancellationToken);
+				try
+				{
+					await Request.Body.CopyToAsync(tempFileStream, cancellationToken);
+				}
+				catch
+				{
+					tempFileStream.Dispose();
+					tempFileInfo.Delete();
+					throw;
+				}
+				tempFileStream.Position = 0;
 
 				string jobKey = _taskHandler.StartJob(async (ct) =>
 				{

@@ -35,7 +35,7 @@ internal sealed class CommaSeparatedQueryStringValueProvider : QueryStringValueP
         }
 
         // Only allocate and create a new value if any of the elements contain a comma.
-        if (result.Values.Any(x => x.IndexOf(Separator, StringComparison.OrdinalIgnoreCase) > 0))
+        if (result.Values.Any(x => x.IndexOf(Separator, StringComparison.OrdinalIgnoreCase) >= 0))
         {
             return new ValueProviderResult(result.Values.SelectMany(x => x.Split(Separator)).ToArray(), result.Culture);
         }

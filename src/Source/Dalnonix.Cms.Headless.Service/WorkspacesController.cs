@@ -55,7 +55,7 @@ internal class WorkspacesController : RestControllerBase
     {
         var pathReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(contentKey) { Version = contentVersion };
 
-        if (!item.Reference.Equals(pathReference, compareKeys: false, compareVersions: true))
+        if (!item.Reference.Equals(pathReference, compareKeys: true, compareVersions: true))
         {
             ModelState.AddModelError(nameof(item.Reference), $"Workspace item reference in the request body '{item.Reference.Key}', version '{item.Reference.Version}' does not correspond to the key in the path '{contentKey}', version '{contentVersion}'.");
             return ValidationProblem();

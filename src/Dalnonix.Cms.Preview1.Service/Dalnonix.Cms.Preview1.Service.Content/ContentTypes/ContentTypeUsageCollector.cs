@@ -27,11 +27,11 @@ internal class ContentTypeUsageCollector
         var contentType = await _contentTypeRepository.GetAsync(contentVersion.ContentType);
         if (contentType is not null)
         {
-            await AddContentTypesFromComponentProperties(contentType, usedContentTypes);
+            await AddContentTypesFromComponentProperties(contentType, usedContentTypes, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { contentType.Key });
         }
     }
 
-    private async Task AddContentTypesFromComponentProperties(IContentType contentType, HashSet<string> usedContentTypes)
+    private async Task AddContentTypesFromComponentProperties(IContentType contentType, HashSet<string> usedContentTypes, HashSet<string> visitedContentTypes)
     {
         foreach (var (_, contentTypeProperty) in contentType.Properties)
         {
@@ -40,10 +40,10 @@ internal class ContentTypeUsageCollector
             {
                 var componentType = await _contentTypeRepository.GetAsync(comp.ContentType);
 
-                if (componentType is not null)
+                if (componentType is not null && visitedContentTypes.Add(componentType.Key))
                 {
                     usedContentTypes.Add(componentType.Key);
-                    await AddContentTypesFromComponentProperties(componentType, usedContentTypes);
+                    await AddContentTypesFromComponentProperties(componentType, usedContentTypes, visitedContentTypes);
                 }
             }
             else if (contentTypeProperty is IComponentListProperty compList
@@ -51,10 +51,10 @@ internal class ContentTypeUsageCollector
             {
                 var componentType = await _contentTypeRepository.GetAsync(compList.Items.ContentType);
 
-                if (componentType is not null)
+                if (componentType is not null && visitedContentTypes.Add(componentType.Key))
                 {
                     usedContentTypes.Add(componentType.Key);
-                    await AddContentTypesFromComponentProperties(componentType, usedContentTypes);
+                    await AddContentTypesFromComponentProperties(componentType, usedContentTypes, visitedContentTypes);
                 }
             }
         }
