@@ -67,11 +67,11 @@ internal sealed class LongRunningTaskHandler
             };
         }
 
-        if (job.IsCompleted() && jobInfo.Result is ImportPackageResult job1Result)
+        if (job.IsCompleted() && jobInfo.Result is ImportPackageResult importResult)
         {
-            job.Errors = job1Result.Errors.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
-            job.Warnings = job1Result.Warnings.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
-            job.Outcomes = job1Result.Outcomes.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
+            job.Errors = importResult.Errors.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
+            job.Warnings = importResult.Warnings.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
+            job.Outcomes = importResult.Outcomes.Select(e => new PackageJobMessage(e.Section ?? string.Empty, e.Message, e.Identifier)).ToList().AsReadOnly();
         }
 
         return job;

@@ -246,10 +246,10 @@ namespace Dalnonix.Cms.Preview1.Content {
                 ModelState.AddModelError(nameof(ContentMetadata.Key), $"Content key in the request body '{version.Key}' does not correspond to the key in the path '{key}'.");
                 return ValidationProblem();
             }
-            var newversion = await _repository.CreateVersionAsync(version, new CreateVersionOptions {
+            var newVersion = await _repository.CreateVersionAsync(version, new CreateVersionOptions {
                 SkipValidation = skipValidation ?? CreateVersionOptions.Default.SkipValidation
             }, cancellationToken);
-            return CreatedAtAction(nameof(GetVersion), new { key = newversion.Key, version = newversion.Version }, newversion);
+            return CreatedAtAction(nameof(GetVersion), new { key = newVersion.Key, version = newVersion.Version }, newVersion);
         }
         /// <summary>Update the properties of a content item version</summary>
         /// <remarks>
@@ -384,8 +384,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         [ProducesResponseType(typeof(ContentItem), 200, "application/json")]
         [ProducesResponseType(typeof(ContentItemWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> DeleteVersion([FromRoute] string key, [FromRoute] string version, CancellationToken cancellationToken = default) {
-            var version2 = new ContentReference(key) { Version = version };
-            var content = await _repository.DeleteAsync(version2, cancellationToken);
+            var contentReference = new ContentReference(key) { Version = version };
+            var content = await _repository.DeleteAsync(contentReference, cancellationToken);
             if (content is null) {
                 return NotFound();
             }

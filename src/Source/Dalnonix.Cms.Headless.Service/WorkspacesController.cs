@@ -11,17 +11,17 @@ namespace Dalnonix.Cms.Preview1.Content;
 internal class WorkspacesController : RestControllerBase
 {
     private readonly IWorkspaceRepository _workspaceRepository;
-    private readonly IWorkspaceItemRepository _workspaceItemrepository;
+    private readonly IWorkspaceItemRepository _workspaceItemRepository;
 
-    public WorkspacesController(IWorkspaceRepository workspaceRepository, IWorkspaceItemRepository workspaceItemrepository)
+    public WorkspacesController(IWorkspaceRepository workspaceRepository, IWorkspaceItemRepository workspaceItemRepository)
     {
         _workspaceRepository = workspaceRepository is null
         ? throw new ArgumentNullException(nameof(workspaceRepository))
         : workspaceRepository;
 
-        _workspaceItemrepository = workspaceItemrepository is null
-        ? throw new ArgumentNullException(nameof(workspaceItemrepository))
-        : workspaceItemrepository;
+        _workspaceItemRepository = workspaceItemRepository is null
+        ? throw new ArgumentNullException(nameof(workspaceItemRepository))
+        : workspaceItemRepository;
     }
 
     [HttpGet("{workspace}/items/{key:contentKey}/versions/{version:contentVersion}")]
@@ -29,7 +29,7 @@ internal class WorkspacesController : RestControllerBase
     public async Task<IActionResult> GetItem([FromRoute] string workspace, [FromRoute] string key, [FromRoute] string version)
     {
         var contentReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(key) { Version = version };
-        var item = await _workspaceItemrepository.GetAsync(workspace, contentReference);
+        var item = await _workspaceItemRepository.GetAsync(workspace, contentReference);
         return item is not null ? Ok(item) : NotFound();
     }
 
@@ -37,7 +37,7 @@ internal class WorkspacesController : RestControllerBase
     [Produces(typeof(Page<WorkspaceItem>))]
     public async Task<IActionResult> ListItems([FromRoute] string workspace, [FromQuery] ListWorkspaceItemOptions options)
     {
-        var items = await _workspaceItemrepository.ListAsync(workspace, options, default);
+        var items = await _workspaceItemRepository.ListAsync(workspace, options, default);
         return Ok(items);
     }
 
@@ -45,7 +45,7 @@ internal class WorkspacesController : RestControllerBase
     [Produces(typeof(WorkspaceItem))]
     public async Task<IActionResult> CreateItem([FromRoute] string workspace, [ValidateNever] WorkspaceItem item, CancellationToken cancellationToken = default)
     {
-        var created = await _workspaceItemrepository.CreateAsync(workspace, item, cancellationToken);
+        var created = await _workspaceItemRepository.CreateAsync(workspace, item, cancellationToken);
         return CreatedAtAction(nameof(GetItem), new { workspace, key = created.Reference.Key, version = created.Reference.Version }, created);
     }
 
@@ -61,7 +61,7 @@ internal class WorkspacesController : RestControllerBase
             return ValidationProblem();
         }
 
-        var updated = await _workspaceItemrepository.UpdateAsync(workspace, item, new UpdateWorkspaceItemOptions(allowCreate), cancellationToken);
+        var updated = await _workspaceItemRepository.UpdateAsync(workspace, item, new UpdateWorkspaceItemOptions(allowCreate), cancellationToken);
 
         return Ok(updated);
     }
@@ -71,7 +71,7 @@ internal class WorkspacesController : RestControllerBase
     public async Task<IActionResult> DeleteItem([FromRoute] string workspace, [FromRoute] string key, [FromRoute] string version, CancellationToken cancellationToken)
     {
         var contentReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(key) { Version = version };
-        var item = await _workspaceItemrepository.DeleteAsync(workspace, contentReference, cancellationToken);
+        var item = await _workspaceItemRepository.DeleteAsync(workspace, contentReference, cancellationToken);
         return item is not null ? Ok(item) : NotFound();
     }
 

@@ -66,9 +66,9 @@ internal class ContentTypeUsageCollector
         {
             if (obj is IList<IContentComponent> list)
             {
-                foreach (var item2 in list)
+                foreach (var listItem in list)
                 {
-                    AddContentTypesFromContentData(item2, usedContentTypes);
+                    AddContentTypesFromContentData(listItem, usedContentTypes);
                 }
             }
             else if (obj is IContentComponent item)

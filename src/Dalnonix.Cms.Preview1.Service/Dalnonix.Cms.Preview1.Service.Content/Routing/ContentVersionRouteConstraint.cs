@@ -21,8 +21,8 @@ internal class ContentVersionRouteConstraint : IRouteConstraint
             if (value is long l) return isVersion(l);
 
             var str = Convert.ToString(value, CultureInfo.InvariantCulture);
-            return long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var versioni)
-                && isVersion(versioni);
+            return long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedVersion)
+                && isVersion(parsedVersion);
         }
         return false;
     }
