@@ -52,8 +52,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// ```
         /// </remarks>
         [HttpPost]
-        [ProducesResponseType(typeof(ContentItem),201, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 201, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status201Created, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status201Created, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> Create([FromBody][ValidateNever] ContentItem content, [FromQuery] bool? skipValidation = default, CancellationToken cancellationToken = default) {
             var version = await _repository.CreateAsync(content, new CreateContentOptions {
                 SkipValidation = skipValidation ?? CreateContentOptions.Default.SkipValidation
@@ -140,15 +140,15 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="patch">Function parameter</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpPatch("{key:contentKey}")]
-        [Consumes("application/merge-patch+json")]
+        [Consumes(JsonPatchModel.ContentType)]
         [Produces(typeof(ContentMetadata))]
         public async Task<IActionResult> PatchMetadata(string key, [ValidateNever] JsonPatchModel<ContentMetadata> patch, CancellationToken cancellationToken) {
             var metadata = await _repository.GetMetadataAsync(key, new GetContentMetadataOptions { AllowDeleted = true }, cancellationToken);
             if (metadata is null) {
-                return Problem($"Unable to find content item with key '{key}'.", statusCode: 404);
+                return Problem($"Unable to find content item with key '{key}'.", statusCode: StatusCodes.Status404NotFound);
             }
             if (metadata.Deleted.HasValue) {
-                return ProblemCode("InvalidOperation", null, $"The content item with key '{key}' has been deleted and can therefore not be modified.", 400);
+                return ProblemCode("InvalidOperation", null, $"The content item with key '{key}' has been deleted and can therefore not be modified.", StatusCodes.Status400BadRequest);
             }
             var writeable = metadata.AsWritable();
             patch.ApplyTo(ref writeable);
@@ -190,8 +190,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="options">Function parameter</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpGet("versions")]
-        [ProducesResponseType(typeof(Page<ContentItem>),200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemListWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(Page<ContentItem>), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemListWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         [CommaSeparatedQueryString(new[] { nameof(ListContentOptions.Locales), nameof(ListContentOptions.Statuses) })]
         public async Task<IActionResult> ListAllVersions([FromQuery] ListContentOptions options, CancellationToken cancellationToken = default) {
             var page = await _repository.ListVersionsAsync(options, cancellationToken);
@@ -202,8 +202,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="options">Function parameter</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpGet("{key:contentKey}/versions")]
-        [ProducesResponseType(typeof(Page<ContentItem>), 200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemListWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(Page<ContentItem>), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemListWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         [CommaSeparatedQueryString(new[] { nameof(ListContentOptions.Locales), nameof(ListContentOptions.Statuses) })]
         public async Task<IActionResult> ListVersions([FromRoute] string key, [FromQuery] ListContentOptions options, CancellationToken cancellationToken = default) {
             var page = await _repository.ListVersionsAsync(key, options, cancellationToken);
@@ -215,8 +215,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="locale">The locale used for retrieving localized property values as well. If set to `*` all locales will be included in the response. If not specified or set to an empty string, only invariant property values will be retrieved.</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpGet("{key:contentKey}/versions/{version:contentVersion}")]
-        [ProducesResponseType(typeof(ContentItem), 200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         [PreconditionHeaderSupport]
         public async Task<IActionResult> GetVersion([FromRoute] string key, [FromRoute] string version, [FromQuery] string locale = default, CancellationToken cancellationToken = default) {
             var requireNeutral = ContentLocales.IsNeutral(locale);
@@ -239,8 +239,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="skipValidation">When set to `true`, skips the validation of the content item before persisting it. The provided content will be saved as-is, regardless of whether it violates any constraints defined in its metadata (such as property definitions).</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpPost("{key:contentKey}/versions")]
-        [ProducesResponseType(typeof(ContentItem), 201, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 201, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status201Created, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status201Created, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> CreateVersion([FromRoute] string key, [FromBody][ValidateNever] ContentItem version, [FromQuery] bool? skipValidation = default, CancellationToken cancellationToken = default) {
             if (version.Key?.Length is not (null or 0) && !StringComparer.OrdinalIgnoreCase.Equals(version.Key, key)) {
                 ModelState.AddModelError(nameof(ContentMetadata.Key), $"Content key in the request body '{version.Key}' does not correspond to the key in the path '{key}'.");
@@ -306,12 +306,12 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="skipValidation">When set to `true`, skips the validation of the content item before updating it. The provided content will be saved as-is, regardless of whether it violates any constraints defined in its metadata (such as property definitions).</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpPatch("{key:contentKey}/versions/{version:contentVersion}")]
-        [Consumes("application/merge-patch+json")]
-        [ProducesResponseType(typeof(ContentItem), 200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [Consumes(JsonPatchModel.ContentType)]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> PatchVersion([FromRoute] string key, [FromRoute] string version, [ValidateNever] JsonPatchModel<ContentItem> patch, [FromQuery] string locale = default, [FromQuery] bool? skipValidation = default, CancellationToken cancellationToken = default) {
             if (SystemContent.Restricted.Contains(key)) {
-                return ProblemCode("RestrictedResource", null, $"The key '{key}' refers to a system content item. Such items are read-only and cannot be updated, deleted or copied.", 400);
+                return ProblemCode("RestrictedResource", null, $"The key '{key}' refers to a system content item. Such items are read-only and cannot be updated, deleted or copied.", StatusCodes.Status400BadRequest);
             }
             var contentReference = new ContentReference(key, locale ?? "", version);
             var item = await _repository.GetAsync(contentReference, cancellationToken);
@@ -319,13 +319,13 @@ namespace Dalnonix.Cms.Preview1.Content {
                 var metadata = await _repository.GetMetadataAsync(contentReference.Key, new GetContentMetadataOptions { AllowDeleted = true }, cancellationToken);
                 if (metadata is not null) {
                     if (metadata.Deleted.HasValue) {
-                        return ProblemCode("InvalidOperation", null, $"The content item with key '{contentReference.Key}' has been deleted and can therefore not be modified.", 400);
+                        return ProblemCode("InvalidOperation", null, $"The content item with key '{contentReference.Key}' has been deleted and can therefore not be modified.", StatusCodes.Status400BadRequest);
                     }
                 }
                 if (contentReference.HasLocale()) {
-                    return Problem($"Unable to find content item with key '{contentReference.Key}', version '{contentReference.Version}' and locale '{contentReference.Locale}'.", statusCode: 404);
+                    return Problem($"Unable to find content item with key '{contentReference.Key}', version '{contentReference.Version}' and locale '{contentReference.Locale}'.", statusCode: StatusCodes.Status404NotFound);
                 }
-                return Problem($"Unable to find content item with key '{contentReference.Key}' and version '{contentReference.Version}'.", statusCode: 404);
+                return Problem($"Unable to find content item with key '{contentReference.Key}' and version '{contentReference.Version}'.", statusCode: StatusCodes.Status404NotFound);
             }
             var writeable = item.AsWritable();
             patch.ApplyTo(ref writeable);
@@ -352,17 +352,17 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// Attempting to deleting all locales will return an RestrictedResource error if content is part of the system content tree.
         /// </remarks>
         [HttpDelete("{key:contentKey}/versions/")]
-        [ProducesResponseType(typeof(ContentItem), 200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> DeleteLocale([FromRoute] string key, [FromQuery] string locale = default, CancellationToken cancellationToken = default) {
             if (SystemContent.Restricted.Contains(key)) {
-                return ProblemCode("RestrictedResource", null, $"The key '{key}' refers to a system content item. Such items are read-only and cannot be updated, deleted or copied.", 400);
+                return ProblemCode("RestrictedResource", null, $"The key '{key}' refers to a system content item. Such items are read-only and cannot be updated, deleted or copied.", StatusCodes.Status400BadRequest);
             }
             if (ContentLocales.IsAll(locale)) {
-                return ProblemCode("InvalidOperation", null, "Content locales cannot be deleted using the '*' selector. Please delete the content item instead.", 400);
+                return ProblemCode("InvalidOperation", null, "Content locales cannot be deleted using the '*' selector. Please delete the content item instead.", StatusCodes.Status400BadRequest);
             }
             if (ContentLocales.IsNeutral(locale)) {
-                return ProblemCode("InvalidOperation", null, "The neutral locale cannot be deleted. Please provide a valid locale.", 400);
+                return ProblemCode("InvalidOperation", null, "The neutral locale cannot be deleted. Please provide a valid locale.", StatusCodes.Status400BadRequest);
             }
             var version = default(IContentItem);
             if (!string.IsNullOrEmpty(locale)) {
@@ -381,8 +381,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="version">The version id of the content item</param>
         /// <param name="cancellationToken">Function parameter</param>
         [HttpDelete("{key:contentKey}/versions/{version:contentVersion}")]
-        [ProducesResponseType(typeof(ContentItem), 200, "application/json")]
-        [ProducesResponseType(typeof(ContentItemWithContentTypes), 200, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
+        [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
+        [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
         public async Task<IActionResult> DeleteVersion([FromRoute] string key, [FromRoute] string version, CancellationToken cancellationToken = default) {
             var contentReference = new ContentReference(key) { Version = version };
             var content = await _repository.DeleteAsync(contentReference, cancellationToken);

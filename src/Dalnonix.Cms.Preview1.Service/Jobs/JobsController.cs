@@ -4,11 +4,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Dalnonix.Cms.Preview1.Jobs;
 using Dalnonix.Cms.Preview1.Jobs.Models;
+using Dalnonix.Cms.Preview1.Security;
 
 namespace Dalnonix.Cms.Preview1.Jobs
 {
     [ApiController]
-    [Authorize(Policy = "cms-admin-policy")]
+    [Authorize(Policy = SecurityDefaults.CmsAdminPolicy)]
     [Route("[controller]")]
     internal class JobsController : RestControllerBase
     {

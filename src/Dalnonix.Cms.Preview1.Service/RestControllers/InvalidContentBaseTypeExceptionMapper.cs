@@ -9,7 +9,7 @@ namespace Dalnonix.Cms.Preview1.Content
 		public override void MapException(HttpContext context, InvalidContentBaseTypeException exception, ProblemDetails problem)
 		{
 			problem.ProblemCode("InvalidBaseType");
-			problem.Status = 400;
+			problem.Status = StatusCodes.Status400BadRequest;
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace Dalnonix.Cms.Preview1.Content
 		public override void MapException(HttpContext context, InvalidContentTypeException exception, ProblemDetails problem)
 		{
 			problem.ProblemCode("InvalidContentType");
-			problem.Status = 400;
+			problem.Status = StatusCodes.Status400BadRequest;
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace Dalnonix.Cms.Preview1.Content
 		public override void MapException(HttpContext context, InvalidPropertyFormatException exception, ProblemDetails problem)
 		{
 			problem.ProblemCode("InvalidPropertyFormat");
-			problem.Status = 400;
+			problem.Status = StatusCodes.Status400BadRequest;
 		}
 	}
 }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Net.Http.Headers;
 using Dalnonix.Cms.Preview1.Content.Models;
 using Dalnonix.Cms.Preview1.Content.Models.Json;
+using Dalnonix.Cms.Preview1.Security;
 using Dalnonix.Cms.Preview1.Tasks;
 using System;
 using System.IO;
@@ -14,7 +15,7 @@ using System.Threading.Tasks;
 namespace Dalnonix.Cms.Preview1.Content
 {
 	[Route("[controller]")]
-	[Authorize(Policy = "cms-admin-policy")]
+	[Authorize(Policy = SecurityDefaults.CmsAdminPolicy)]
 	internal class PackagesController : RestControllerBase
 	{
 		private readonly IPackageHandler _packageHandler;

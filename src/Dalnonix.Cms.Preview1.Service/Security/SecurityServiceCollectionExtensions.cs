@@ -32,8 +32,8 @@ namespace Dalnonix.Cms.Preview1.Security
             {
                 options.DefaultPolicy = new AuthorizationPolicyBuilder()
                     .RequireAuthenticatedUser()
-                    .AddAuthenticationSchemes("opti-fallback-scheme")
-                    .AddAuthenticationSchemes("opti-jwt-scheme")
+                    .AddAuthenticationSchemes(SecurityDefaults.FallbackScheme)
+                    .AddAuthenticationSchemes(SecurityDefaults.OauthJwtScheme)
                     .AddAuthenticationSchemes(serviceOptions.OpenIDConnectClients
                         .DistinctBy(x => x.Authority)
                         .Select(SecurityDefaults.OpenIDConnectScheme)
@@ -46,7 +46,7 @@ namespace Dalnonix.Cms.Preview1.Security
                     .Build();
 
                 var cmsPolicyOptions = hostServices.GetRequiredService<IOptions<CmsPolicyOptions>>();
-                options.AddPolicy("cms-admin-policy", builder =>
+                options.AddPolicy(SecurityDefaults.CmsAdminPolicy, builder =>
                 {
                     // Default (inherited) authentication schemes
                     builder.AddAuthenticationSchemes(options.DefaultPolicy.AuthenticationSchemes.ToArray());
@@ -56,10 +56,10 @@ namespace Dalnonix.Cms.Preview1.Security
                 });
             });
 
-            var authenticationBuilder = services.AddAuthentication("opti-policy-scheme");
+            var authenticationBuilder = services.AddAuthentication(SecurityDefaults.AuthenticationScheme);
 
-            authenticationBuilder.AddScheme<AuthenticationSchemeOptions, DefaultHandler>("opti-fallback-scheme", _ => { });
-            authenticationBuilder.AddJwtBearer("opti-jwt-scheme", options =>
+            authenticationBuilder.AddScheme<AuthenticationSchemeOptions, DefaultHandler>(SecurityDefaults.FallbackScheme, _ => { });
+            authenticationBuilder.AddJwtBearer(SecurityDefaults.OauthJwtScheme, options =>
             {
                 options.MapInboundClaims = false;
 
@@ -73,10 +73,10 @@ namespace Dalnonix.Cms.Preview1.Security
                     ValidateIssuer = true,
                     ValidateIssuerSigningKey = true,
                     ValidateLifetime = true,
-                    ValidAudience = "opti-content-api",
-                    ValidIssuer = "opti-content-api",
-                    NameClaimType = "name",
-                    RoleClaimType = "role",
+                    ValidAudience = SecurityDefaults.OauthJwtAudience,
+                    ValidIssuer = SecurityDefaults.OauthJwtIssuer,
+                    NameClaimType = SecurityDefaults.NameClaimType,
+                    RoleClaimType = SecurityDefaults.RoleClaimType,
                 };
             });
 
@@ -105,12 +105,12 @@ namespace Dalnonix.Cms.Preview1.Security
                 });
             }
 
-            authenticationBuilder.AddPolicyScheme("opti-policy-scheme", "opti-policy-scheme", options =>
+            authenticationBuilder.AddPolicyScheme(SecurityDefaults.AuthenticationScheme, SecurityDefaults.AuthenticationScheme, options =>
             {
                 options.ForwardDefaultSelector = ctx =>
                 {
                     if (string.IsNullOrEmpty(ctx.Request.Headers.Authorization))
-                        return "opti-fallback-scheme";
+                        return SecurityDefaults.FallbackScheme;
 
                     var authenticationHeader = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(
                         ctx.Request.Headers.Authorization!);
@@ -119,8 +119,8 @@ namespace Dalnonix.Cms.Preview1.Security
                         DefaultTokenProvider.JwtSecurityTokenHandler.CanReadToken(authenticationHeader.Parameter))
                     {
                         var token = DefaultTokenProvider.JwtSecurityTokenHandler.ReadJwtToken(authenticationHeader.Parameter);
-                        if (token.Issuer.Equals("opti-content-api", StringComparison.Ordinal))
-                            return "opti-jwt-scheme";
+                        if (token.Issuer.Equals(SecurityDefaults.OauthJwtIssuer, StringComparison.Ordinal))
+                            return SecurityDefaults.OauthJwtScheme;
 
                         var client = serviceOptions.OpenIDConnectClients.FirstOrDefault(x =>
                             x.Authority.Equals(token.Issuer, StringComparison.Ordinal));
@@ -129,7 +129,7 @@ namespace Dalnonix.Cms.Preview1.Security
                             return SecurityDefaults.OpenIDConnectScheme(client);
                     }
 
-                    return "opti-fallback-scheme";
+                    return SecurityDefaults.FallbackScheme;
                 };
             });
 

@@ -143,7 +143,7 @@ internal sealed class OauthController : RestControllerBase
         catch (Exception ex)
         {
             _logger.FailedToGetTokenForAuthenticatedCredentials(ex);
-            return StatusCode(500, new OauthTokenError
+            return StatusCode(StatusCodes.Status500InternalServerError, new OauthTokenError
             {
                 Error = "server_error",
                 ErrorDescription = "An unexpected error occurred."

@@ -2,12 +2,13 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Dalnonix.Cms.Preview1.Content.Docs;
 using Dalnonix.Cms.Preview1.Content.Models.PropertyDefinitions;
+using Dalnonix.Cms.Preview1.Security;
 using System.Threading.Tasks;
 
 namespace Dalnonix.Cms.Preview1.Content;
 
 [Route("[controller]")]
-[Authorize(Policy = "cms-admin-policy")]
+[Authorize(Policy = SecurityDefaults.CmsAdminPolicy)]
 internal class PropertyFormatsController : RestControllerBase
 {
     private readonly IPropertyFormatRepository _repository;

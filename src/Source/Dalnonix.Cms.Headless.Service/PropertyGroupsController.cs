@@ -6,11 +6,12 @@ using Dalnonix.Cms.Preview1.Content.Models;
 using Dalnonix.Cms.Preview1.Core.ModelBinding;
 using Dalnonix.Cms.Preview1.Headers;
 using Dalnonix.Cms.Preview1.ModelBinding;
+using Dalnonix.Cms.Preview1.Security;
 
 namespace Dalnonix.Cms.Preview1.Content;
 
 [Route("[controller]")]
-[Authorize(Policy = "cms-admin-policy")]
+[Authorize(Policy = SecurityDefaults.CmsAdminPolicy)]
 internal class PropertyGroupsController : RestControllerBase
 {
     private readonly IPropertyGroupRepository _repository;
@@ -20,7 +21,7 @@ internal class PropertyGroupsController : RestControllerBase
 
     [HttpGet]
     [Produces(typeof(Page<PropertyGroup>))]
-    [CommaSeparatedQueryString("Sources")]
+    [CommaSeparatedQueryString(nameof(ListPropertyGroupOptions.Sources))]
     public async Task<IActionResult> List([FromQuery] ListPropertyGroupOptions options, CancellationToken cancellationToken)
     {
         var groups = await _repository.ListAsync(options, cancellationToken);
@@ -73,7 +74,7 @@ internal class PropertyGroupsController : RestControllerBase
     }
 
     [HttpPatch("{key}")]
-    [Consumes("application/merge-patch+json")]
+    [Consumes(JsonPatchModel.ContentType)]
     [Produces(typeof(PropertyGroup))]
     public async Task<IActionResult> Patch(string key, [ValidateNever] JsonPatchModel<PropertyGroup> patch, CancellationToken cancellationToken)
     {

@@ -13,7 +13,7 @@ internal sealed class ServiceVersionMiddleware
 
     public async Task Invoke(HttpContext context)
     {
-        _ = context.Response.Headers.TryAdd("opti-api-version", ServiceInfo.CombinedApiVersion);
+        _ = context.Response.Headers.TryAdd(ServiceInfo.ServiceVersionHeader, ServiceInfo.CombinedApiVersion);
         await _next(context);
     }
 }

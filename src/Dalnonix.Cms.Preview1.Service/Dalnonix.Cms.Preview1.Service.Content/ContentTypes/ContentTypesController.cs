@@ -7,11 +7,12 @@ using Dalnonix.Cms.Preview1.Content.Models;
 using Dalnonix.Cms.Preview1.Core.ModelBinding;
 using Dalnonix.Cms.Preview1.Headers;
 using Dalnonix.Cms.Preview1.ModelBinding;
+using Dalnonix.Cms.Preview1.Security;
 
 namespace Dalnonix.Cms.Preview1.Content;
 
 [Route("[controller]")]
-[Authorize(Policy = "cms-admin-policy")]
+[Authorize(Policy = SecurityDefaults.CmsAdminPolicy)]
 internal class ContentTypesController : RestControllerBase
 {
     private readonly IContentTypeRepository _repository;
@@ -79,7 +80,7 @@ internal class ContentTypesController : RestControllerBase
     }
 
     [HttpPatch("{key}")]
-    [Consumes("application/merge-patch+json")]
+    [Consumes(JsonPatchModel.ContentType)]
     [Produces(typeof(ContentType))]
     public async Task<IActionResult> PatchAsync(string key, [ValidateNever] JsonPatchModel<ContentType> patch, [FromQuery] bool ignoreDataLossWarnings, CancellationToken cancellationToken)
     {
@@ -89,7 +90,7 @@ internal class ContentTypesController : RestControllerBase
         {
             return Problem(
                 detail: $"A content type with key '{key}' could not be found.",
-                statusCode: 404);
+                statusCode: StatusCodes.Status404NotFound);
         }
 
         var writableContentType = contentType.AsWritable();

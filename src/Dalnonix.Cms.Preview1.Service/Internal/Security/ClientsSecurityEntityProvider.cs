@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using EPiServer.Security;
 using Microsoft.Extensions.Options;
@@ -46,7 +47,7 @@ internal sealed class ClientsSecurityEntityProvider : SecurityEntityProvider
             return (entities, totalCount);
         }
 
-        if ("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/system".Equals(claimType, StringComparison.OrdinalIgnoreCase))
+        if (ClaimTypes.System.Equals(claimType, StringComparison.OrdinalIgnoreCase))
         {
             var additionalEntities = new List<SecurityEntity>(entities);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Threading.Tasks;
 using EPiServer.Personalization.VisitorGroups;
@@ -19,7 +20,7 @@ internal sealed class CmsAdminRolesAuthorizationRequirement : AuthorizationHandl
     protected override Task HandleRequirementAsync(AuthorizationHandlerContext context, CmsAdminRolesAuthorizationRequirement requirement)
     {
         // If requests from client, do not check for CMS admin role.
-        if (!context.User.HasClaim(c => c.Type == "actort"))
+        if (!context.User.HasClaim(c => c.Type == JwtRegisteredClaimNames.Actort))
         {
             context.Succeed(requirement);
         }

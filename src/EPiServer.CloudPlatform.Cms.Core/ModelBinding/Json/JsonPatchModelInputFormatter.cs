@@ -15,7 +15,7 @@ namespace Dalnonix.Cms.Preview1.ModelBinding;
 /// </summary>
 internal sealed class JsonPatchModelInputFormatter : TextInputFormatter
 {
-    private static readonly MediaType ApplicationMergePatchJsonMediaType = new MediaType("application/merge-patch+json");
+    private static readonly MediaType ApplicationMergePatchJsonMediaType = new MediaType(JsonPatchModel.ContentType);
     private readonly JsonSerializerOptions _serializerOptions;
 
     public JsonPatchModelInputFormatter(JsonSerializerOptions serializerOptions)
@@ -26,7 +26,7 @@ internal sealed class JsonPatchModelInputFormatter : TextInputFormatter
         SupportedEncodings.Add(UTF16EncodingLittleEndian);
 
         SupportedMediaTypes.Clear();
-        SupportedMediaTypes.Add(MediaTypeHeaderValue.Parse("application/merge-patch+json"));
+        SupportedMediaTypes.Add(MediaTypeHeaderValue.Parse(JsonPatchModel.ContentType));
     }
 
     /// <inheritdoc />

@@ -25,7 +25,7 @@ namespace Dalnonix.Cms.Preview1.HealthChecks
         public static IEndpointConventionBuilder MapApiHealthChecks(this IEndpointRouteBuilder endpoints)
         {
             return endpoints
-                .MapHealthChecks("/info",
+                .MapHealthChecks(ServiceInfo.HealthCheckSegment,
                     new HealthCheckOptions
                     {
                         ResponseWriter = WriteHealthCheck
