@@ -28,7 +28,7 @@ internal class WorkspacesController : RestControllerBase
     [Produces(typeof(WorkspaceItem))]
     public async Task<IActionResult> GetItem([FromRoute] string workspace, [FromRoute] string key, [FromRoute] string version)
     {
-        var contentReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(key) { Version = version };
+        var contentReference = new ContentReference(key) { Version = version };
         var item = await _workspaceItemRepository.GetAsync(workspace, contentReference);
         return item is not null ? Ok(item) : NotFound();
     }
@@ -53,7 +53,7 @@ internal class WorkspacesController : RestControllerBase
     [Produces(typeof(WorkspaceItem))]
     public async Task<IActionResult> UpdateItem([FromRoute] string workspace, [FromRoute] string contentKey, [FromRoute] string contentVersion, WorkspaceItem item, [FromQuery] bool allowCreate, CancellationToken cancellationToken = default)
     {
-        var pathReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(contentKey) { Version = contentVersion };
+        var pathReference = new ContentReference(contentKey) { Version = contentVersion };
 
         if (!item.Reference.Equals(pathReference, compareKeys: true, compareVersions: true))
         {
@@ -70,7 +70,7 @@ internal class WorkspacesController : RestControllerBase
     [Produces(typeof(WorkspaceItem))]
     public async Task<IActionResult> DeleteItem([FromRoute] string workspace, [FromRoute] string key, [FromRoute] string version, CancellationToken cancellationToken)
     {
-        var contentReference = new Dalnonix.Cms.Preview1.Content.Models.ContentReference(key) { Version = version };
+        var contentReference = new ContentReference(key) { Version = version };
         var item = await _workspaceItemRepository.DeleteAsync(workspace, contentReference, cancellationToken);
         return item is not null ? Ok(item) : NotFound();
     }

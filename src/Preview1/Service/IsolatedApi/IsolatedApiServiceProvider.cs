@@ -19,8 +19,7 @@ namespace Dalnonix.Cms.Preview1.IsolatedApi
 
         public object? GetService(Type serviceType)
         {
-            object? service = _apiServices.GetService(serviceType) ?? _hostServices.GetService(serviceType);
-            return service;
+            return _apiServices.GetService(serviceType) ?? _hostServices.GetService(serviceType);
         }
     }
 }
