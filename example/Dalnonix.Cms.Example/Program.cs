@@ -1,4 +1,4 @@
-// The start: the shortest CMS site that hosts Dalnonix CMS Service. AddCms() registers the CMS host stand-in (stubs/EPiServer).
+// The shortest CMS site that hosts Dalnonix CMS Service. AddCms() registers the CMS host stand-in (stubs/EPiServer).
 using Dalnonix.Cms.DependencyInjection;
 
 var builder = WebApplication.CreateBuilder(args);
