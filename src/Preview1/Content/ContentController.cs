@@ -29,7 +29,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// </summary>
         /// <param name="content">An instance of content type '_content'</param>
         /// <param name="skipValidation">When set to `true`, skips the validation of the content item before persisting it. The provided content will be saved as-is, regardless of whether it violates any constraints defined in its metadata (such as property definitions).</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         /// <remarks>
         /// Content
         /// ```C#
@@ -62,8 +62,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Get a content item's metadata</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}")]
         [Produces(typeof(ContentMetadata))]
         public async Task<IActionResult> GetMetadata(string key, [FromQuery] GetContentMetadataOptions options, CancellationToken cancellationToken) {
@@ -75,8 +75,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Get a content item's path</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}/path")]
         [Produces(typeof(Page<ContentMetadata>))]
         public async Task<IActionResult> GetPath([FromRoute] string key, [FromQuery] GetPathOptions options, CancellationToken cancellationToken) {
@@ -85,8 +85,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>List a content item's child items</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}/items")]
         [Produces(typeof(Page<ContentMetadata>))]
         [CommaSeparatedQueryString(new[] { nameof(ListItemsOptions.ContentTypes) })]
@@ -96,8 +96,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>List a content item's child assets</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}/assets")]
         [Produces(typeof(Page<ContentMetadata>))]
         [CommaSeparatedQueryString(new[] { nameof(ListItemsOptions.ContentTypes) })]
@@ -107,8 +107,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Copy a content item</summary>
         /// <param name="key">The unique identifier of the content item or version to copy</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The copy options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpPost("{key:contentKey}:copy")]
         [Produces(typeof(ContentMetadata))]
         public async Task<IActionResult> Copy(string key, [FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] CopyContentOptions options = default, CancellationToken cancellationToken = default) {
@@ -137,8 +137,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// ````
         /// </remarks>
         /// <param name="key">The unique identifier of the content</param>
-        /// <param name="patch">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="patch">The merge patch to apply.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpPatch("{key:contentKey}")]
         [Consumes(JsonPatchModel.ContentType)]
         [Produces(typeof(ContentMetadata))]
@@ -164,7 +164,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <summary>Deletes the specified content item</summary>
         /// <param name="key">The unique identifier of the content item</param>
         /// <param name="permanent">A value of `true` permanently deletes the content item. A value of `false` marks the content as deleted in the repository</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpDelete("{key:contentKey}")]
         [Produces(typeof(ContentMetadata))]
         public async Task<IActionResult> Delete(string key, [FromQuery] bool? permanent = default, CancellationToken cancellationToken = default) {
@@ -176,7 +176,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Undeletes the specified content item</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpPost("{key:contentKey}:undelete")]
         [Produces(typeof(ContentMetadata))]
         public async Task<IActionResult> Undelete(string key, CancellationToken cancellationToken) {
@@ -187,8 +187,8 @@ namespace Dalnonix.Cms.Preview1.Content {
             return Ok(metadata);
         }
         /// <summary>Lists content item versions</summary>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("versions")]
         [ProducesResponseType(typeof(Page<ContentItem>), StatusCodes.Status200OK, "application/json")]
         [ProducesResponseType(typeof(ContentItemListWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
@@ -199,8 +199,8 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Lists the versions of a content item</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="options">Function parameter</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="options">The query options.</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}/versions")]
         [ProducesResponseType(typeof(Page<ContentItem>), StatusCodes.Status200OK, "application/json")]
         [ProducesResponseType(typeof(ContentItemListWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
@@ -213,7 +213,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="key">The unique identifier of the content item</param>
         /// <param name="version">The version id of the content item</param>
         /// <param name="locale">The locale used for retrieving localized property values as well. If set to `*` all locales will be included in the response. If not specified or set to an empty string, only invariant property values will be retrieved.</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpGet("{key:contentKey}/versions/{version:contentVersion}")]
         [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
         [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
@@ -235,9 +235,9 @@ namespace Dalnonix.Cms.Preview1.Content {
         }
         /// <summary>Creates a new version of the specified content item</summary>
         /// <param name="key">The unique identifier of the content item</param>
-        /// <param name="version">Function parameter</param>
+        /// <param name="version">The content item version to create.</param>
         /// <param name="skipValidation">When set to `true`, skips the validation of the content item before persisting it. The provided content will be saved as-is, regardless of whether it violates any constraints defined in its metadata (such as property definitions).</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpPost("{key:contentKey}/versions")]
         [ProducesResponseType(typeof(ContentItem), StatusCodes.Status201Created, "application/json")]
         [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status201Created, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
@@ -302,9 +302,9 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <param name="key">The unique identifier of the content item</param>
         /// <param name="version">The version id of the content item</param>
         /// <param name="locale">The locale of the content item</param>
-        /// <param name="patch">Function parameter</param>
+        /// <param name="patch">The merge patch to apply.</param>
         /// <param name="skipValidation">When set to `true`, skips the validation of the content item before updating it. The provided content will be saved as-is, regardless of whether it violates any constraints defined in its metadata (such as property definitions).</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpPatch("{key:contentKey}/versions/{version:contentVersion}")]
         [Consumes(JsonPatchModel.ContentType)]
         [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
@@ -346,7 +346,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <summary>Deletes the specified content item locale(s)</summary>
         /// <param name="key">The unique identifier of the content item</param>
         /// <param name="locale">The locale to be deleted</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         /// <remarks>
         /// Attempting to delete the neutral locale is not supported: please delete the content item instead.
         /// Attempting to deleting all locales will return an RestrictedResource error if content is part of the system content tree.
@@ -379,7 +379,7 @@ namespace Dalnonix.Cms.Preview1.Content {
         /// <summary>Deletes the specified content item version</summary>
         /// <param name="key">The unique identifier of the content item</param>
         /// <param name="version">The version id of the content item</param>
-        /// <param name="cancellationToken">Function parameter</param>
+        /// <param name="cancellationToken">A cancellation token that can be used by other objects to signal cancellation of the operation.</param>
         [HttpDelete("{key:contentKey}/versions/{version:contentVersion}")]
         [ProducesResponseType(typeof(ContentItem), StatusCodes.Status200OK, "application/json")]
         [ProducesResponseType(typeof(ContentItemWithContentTypes), StatusCodes.Status200OK, "application/vnd.dalnonix.cms.preview1.includeSchema+json")]
